@@ -159,7 +159,7 @@ namespace MuLauncher
             catch { return false; }
         }
 
-        static bool Allowed(GuardRules r, string procName, string path)
+        internal static bool Allowed(GuardRules r, string procName, string path)
         {
             if (GuardTrust.Md5Listed(r.Whitelist, path)) return true;
             return procName != null && r.Whitelist.Contains(procName.ToLowerInvariant()) && GuardTrust.IsSigned(path);
