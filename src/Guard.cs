@@ -42,6 +42,8 @@ namespace MuLauncher
         private MacroHook _hook;
         private bool _updateNoticed;
         private DateTime _nextRefresh, _nextBeat;
+        private static readonly int SelfPid = Process.GetCurrentProcess().Id;
+        private static string _exeMd5;   // MD5 del exe en marcha: se mide una vez, no en cada latido
 
         public Guard(LauncherConfig cfg, string clientDir)
         {
@@ -152,9 +154,7 @@ namespace MuLauncher
         {
             try
             {
-                int me;
-                using (Process self = Process.GetCurrentProcess()) me = self.Id;
-                _watchdog = Process.Start(new ProcessStartInfo(Application.ExecutablePath, "--watchdog " + me)
+                _watchdog = Process.Start(new ProcessStartInfo(Application.ExecutablePath, "--watchdog " + SelfPid)
                 { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = _clientDir });
             }
             catch (Exception ex) { Log.Write("Vigilante: no se pudo iniciar: " + ex.Message); _watchdog = null; }
@@ -338,8 +338,7 @@ namespace MuLauncher
         private void Scan(List<int> games, List<GuardHit> hits, List<GuardHit> reports)
         {
             GuardRules r = Rules;
-            int self;
-            using (Process me = Process.GetCurrentProcess()) self = me.Id;
+            int self = SelfPid;
             int dog = WatchdogPid();
             HashSet<int> skip = new HashSet<int>(games) { self };
             if (dog > 0) skip.Add(dog);
@@ -538,8 +537,10 @@ namespace MuLauncher
             if (string.IsNullOrEmpty(url)) return null;
             try
             {
-                string hw = HardwareId(), md5 = "";
-                try { md5 = Hash.Md5File(Application.ExecutablePath); } catch { }
+                string hw = HardwareId();
+                if (_exeMd5 == null)
+                    try { _exeMd5 = Hash.Md5File(Application.ExecutablePath); } catch { }
+                string md5 = _exeMd5 ?? "";
                 Dictionary<string, object> d = new Dictionary<string, object>();
                 d["kind"] = kind;
                 d["hwid"] = hw;
