@@ -27,8 +27,9 @@ namespace MuLauncher
         public Action<string> OnDetected;
         public Action OnAllGamesClosed;
         public bool Running { get; private set; }
-        public volatile bool UpdateKnown;
-        public volatile bool UpdateOverdue;
+        // La actualización vista deja de contar en cuanto el Updater instala esa versión (SessionManifest la alcanza).
+        public bool UpdateKnown { get { return _updateVersion > Updater.SessionManifest; } }
+        public bool UpdateOverdue { get { return _overdue && UpdateKnown; } }
         public IList<string> IntegrityList { get { return Rules.Integrity; } }
 
         internal GuardRules Rules = new GuardRules();
@@ -41,6 +42,8 @@ namespace MuLauncher
         private Process _watchdog;
         private MacroHook _hook;
         private bool _updateNoticed;
+        private volatile bool _overdue;
+        private volatile int _updateVersion;
         private DateTime _nextRefresh, _nextBeat;
         private static readonly int SelfPid = Process.GetCurrentProcess().Id;
         private static string _exeMd5;   // MD5 del exe en marcha: se mide una vez, no en cada latido
@@ -191,6 +194,9 @@ namespace MuLauncher
                 foreach (GuardHit h in hits)
                     if (Rules.Kick(h.Check))
                         return String.Format(L.T("Se detectó un programa prohibido: {0}\nCiérralo para poder jugar."), h.What);
+                    else if (Rules.On(h.Check)) reports.Add(h);
+                foreach (GuardHit h in reports)
+                    if (GuardTraits.TakeReport(h.Check)) Send("report", h.Check, h.What, false);
                 if (Running) return null;
                 try { GN.EnableDebugPrivilege(); } catch (Exception ex) { Log.Write("Antihack (privilegio): " + ex.Message); }
                 if (_cfg.GuardWatchdog) StartWatchdog();
@@ -262,11 +268,8 @@ namespace MuLauncher
             _games.Clear();
             _games.UnionWith(now);
             if (gone > 0 && now.Count > 0 && UpdateKnown) CloseForUpdate("cerrar");
-            if (had && now.Count == 0)
-            {
-                ClientShield.AllGamesClosed();
-                if (OnAllGamesClosed != null) OnAllGamesClosed();
-            }
+            if (now.Count == 0) ClientShield.AllGamesClosed();
+            if (had && now.Count == 0 && OnAllGamesClosed != null) OnAllGamesClosed();
             if (now.Count > 0 && _hook == null && Rules.On("macro")) _hook = MacroHook.Start(Rules.MacroPerSecond, Rules.MacroSeconds);
             else if (now.Count == 0 && _hook != null) { _hook.Stop(); _hook = null; }
 
@@ -286,7 +289,8 @@ namespace MuLauncher
             if (_watchdog != null && _watchdog.HasExited)
             {
                 _watchdog = null;
-                Kick(L.T("Protección manipulada (vigilante cerrado)"), "watchdog", null);
+                string text = L.T("Protección manipulada (vigilante cerrado)");
+                Kick(text, "watchdog", text);
                 return;
             }
             if (DateTime.UtcNow >= _nextBeat && HeartbeatUrl().Length > 0)
@@ -384,7 +388,7 @@ namespace MuLauncher
                 { (soft ? reports : hits).Add(new GuardHit { Check = check, What = what }); });
             });
             if (r.On("handles") || r.On("handlesRead"))
-                Try("handles", delegate { hits.AddRange(GuardChecks.ScanHandles(r, games, self, dog)); });
+                Try(r.On("handles") ? "handles" : "handlesRead", delegate { hits.AddRange(GuardChecks.ScanHandles(r, games, self, dog)); });
             Try("vm", delegate { Add(hits, "vm", GuardChecks.VirtualMachine()); });
             hits.AddRange(GuardTraits.Scan(r, skip, _clientDir));
         }
@@ -477,7 +481,8 @@ namespace MuLauncher
                 Dictionary<string, object> m = Json.Parse(Encoding.UTF8.GetString(raw).TrimStart('\uFEFF'));
                 int version = (int)Json.Long(m, "version", 0);
                 if (version == Updater.SessionManifest) return;
-                UpdateKnown = true;
+                if (!UpdateKnown) { _updateNoticed = false; _overdue = false; UpdateSeenUtc = DateTime.MinValue; }   // otra versión: nuevo aviso y nueva gracia
+                _updateVersion = version;
                 Updater.PendingManifest = version;
                 int grace = (int)Json.Long(m, "graceDays", 0);
                 if (UpdateSeenUtc == DateTime.MinValue) UpdateSeenUtc = DateTime.UtcNow;
@@ -493,7 +498,7 @@ namespace MuLauncher
                 }
                 if (grace > 0 && DateTime.UtcNow > until && !UpdateOverdue)
                 {
-                    UpdateOverdue = true;
+                    _overdue = true;
                     ForceUpdate(grace);
                 }
             }

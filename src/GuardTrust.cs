@@ -21,7 +21,7 @@ namespace MuLauncher
             return path + "|" + fi.Length + "|" + fi.LastWriteTimeUtc.Ticks;
         }
 
-        /// <summary>La firma Authenticode del archivo es válida (WinVerifyTrust, sin interfaz). false ante cualquier fallo.</summary>
+        /// <summary>La firma Authenticode del archivo (propia o en un catálogo del sistema) es válida (WinVerifyTrust, sin interfaz). false ante cualquier fallo.</summary>
         public static bool IsSigned(string path)
         {
             try
@@ -31,7 +31,7 @@ namespace MuLauncher
                 if (key == null) return false;
                 bool ok;
                 lock (Sync) if (Signed.TryGetValue(key, out ok)) return ok;
-                ok = Verify(path);
+                ok = Verify(path) || VerifyCatalog(path);
                 lock (Sync) { if (Signed.Count > 5000) Signed.Clear(); Signed[key] = ok; }
                 return ok;
             }
@@ -96,23 +96,80 @@ namespace MuLauncher
             try
             {
                 Marshal.StructureToPtr(file, pFile, false);
-                WINTRUST_DATA data = new WINTRUST_DATA();
-                data.cbStruct = Marshal.SizeOf(typeof(WINTRUST_DATA));
-                data.dwUIChoice = 2;            // WTD_UI_NONE
-                data.fdwRevocationChecks = 0;   // WTD_REVOKE_NONE
-                data.dwUnionChoice = 1;         // WTD_CHOICE_FILE
-                data.pFile = pFile;
-                data.dwStateAction = 1;         // WTD_STATEACTION_VERIFY
-                Guid action = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE"); // WINTRUST_ACTION_GENERIC_VERIFY_V2
-                int res = WinVerifyTrust(new IntPtr(-1), ref action, ref data);
-                data.dwStateAction = 2;         // WTD_STATEACTION_CLOSE
-                WinVerifyTrust(new IntPtr(-1), ref action, ref data);
-                return res == 0;
+                return Trust(1, pFile);         // WTD_CHOICE_FILE
             }
             finally
             {
                 Marshal.DestroyStructure(pFile, typeof(WINTRUST_FILE_INFO));
                 Marshal.FreeHGlobal(pFile);
+            }
+        }
+
+        /// <summary>WinVerifyTrust sobre un archivo (1) o un miembro de catálogo (2).</summary>
+        private static bool Trust(int choice, IntPtr info)
+        {
+            WINTRUST_DATA data = new WINTRUST_DATA();
+            data.cbStruct = Marshal.SizeOf(typeof(WINTRUST_DATA));
+            data.dwUIChoice = 2;            // WTD_UI_NONE
+            data.fdwRevocationChecks = 0;   // WTD_REVOKE_NONE
+            data.dwUnionChoice = choice;
+            data.pFile = info;
+            data.dwStateAction = 1;         // WTD_STATEACTION_VERIFY
+            Guid action = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE"); // WINTRUST_ACTION_GENERIC_VERIFY_V2
+            int res = WinVerifyTrust(new IntPtr(-1), ref action, ref data);
+            data.dwStateAction = 2;         // WTD_STATEACTION_CLOSE
+            WinVerifyTrust(new IntPtr(-1), ref action, ref data);
+            return res == 0;
+        }
+
+        /// <summary>Los archivos de Windows llevan la firma en un catálogo del sistema: se busca el catálogo por el hash SHA-256 del archivo.</summary>
+        private static bool VerifyCatalog(string path)
+        {
+            IntPtr admin, info = IntPtr.Zero;
+            if (!CryptCATAdminAcquireContext2(out admin, IntPtr.Zero, "SHA256", IntPtr.Zero, 0)) return false;
+            try
+            {
+                byte[] hash;
+                using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                {
+                    int size = 0;
+                    CryptCATAdminCalcHashFromFileHandle2(admin, fs.SafeFileHandle.DangerousGetHandle(), ref size, null, 0);
+                    if (size <= 0) return false;
+                    hash = new byte[size];
+                    if (!CryptCATAdminCalcHashFromFileHandle2(admin, fs.SafeFileHandle.DangerousGetHandle(), ref size, hash, 0)) return false;
+                }
+                info = CryptCATAdminEnumCatalogFromHash(admin, hash, hash.Length, 0, IntPtr.Zero);
+                if (info == IntPtr.Zero) return false;
+                CATALOG_INFO cat = new CATALOG_INFO();
+                cat.cbStruct = Marshal.SizeOf(typeof(CATALOG_INFO));
+                if (!CryptCATCatalogInfoFromContext(info, ref cat, 0)) return false;
+
+                WINTRUST_CATALOG_INFO ci = new WINTRUST_CATALOG_INFO();
+                ci.cbStruct = Marshal.SizeOf(typeof(WINTRUST_CATALOG_INFO));
+                ci.pcwszCatalogFilePath = cat.wszCatalogFile;
+                ci.pcwszMemberTag = BitConverter.ToString(hash).Replace("-", "");
+                ci.pcwszMemberFilePath = path;
+                ci.pbCalculatedFileHash = Marshal.AllocHGlobal(hash.Length);
+                ci.cbCalculatedFileHash = hash.Length;
+                ci.hCatAdmin = admin;
+                IntPtr pCat = Marshal.AllocHGlobal(ci.cbStruct);
+                try
+                {
+                    Marshal.Copy(hash, 0, ci.pbCalculatedFileHash, hash.Length);
+                    Marshal.StructureToPtr(ci, pCat, false);
+                    return Trust(2, pCat);   // WTD_CHOICE_CATALOG
+                }
+                finally
+                {
+                    Marshal.DestroyStructure(pCat, typeof(WINTRUST_CATALOG_INFO));
+                    Marshal.FreeHGlobal(pCat);
+                    Marshal.FreeHGlobal(ci.pbCalculatedFileHash);
+                }
+            }
+            finally
+            {
+                if (info != IntPtr.Zero) CryptCATAdminReleaseCatalogContext(admin, info, 0);
+                CryptCATAdminReleaseContext(admin, 0);
             }
         }
 
@@ -142,6 +199,41 @@ namespace MuLauncher
             public int dwUIContext;
             public IntPtr pSignatureSettings;
         }
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WINTRUST_CATALOG_INFO
+        {
+            public int cbStruct;
+            public int dwCatalogVersion;
+            public string pcwszCatalogFilePath;
+            public string pcwszMemberTag;
+            public string pcwszMemberFilePath;
+            public IntPtr hMemberFile;
+            public IntPtr pbCalculatedFileHash;
+            public int cbCalculatedFileHash;
+            public IntPtr pcCatalogContext;
+            public IntPtr hCatAdmin;
+        }
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct CATALOG_INFO
+        {
+            public int cbStruct;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)] public string wszCatalogFile;
+        }
+
+        [DllImport("wintrust.dll", SetLastError = true, CharSet = CharSet.Unicode)]
+        private static extern bool CryptCATAdminAcquireContext2(out IntPtr admin, IntPtr subsystem, string hashAlgorithm, IntPtr strongHashPolicy, int flags);
+        [DllImport("wintrust.dll", SetLastError = true)]
+        private static extern bool CryptCATAdminCalcHashFromFileHandle2(IntPtr admin, IntPtr file, ref int size, byte[] hash, int flags);
+        [DllImport("wintrust.dll", SetLastError = true)]
+        private static extern IntPtr CryptCATAdminEnumCatalogFromHash(IntPtr admin, byte[] hash, int size, int flags, IntPtr prevCatInfo);
+        [DllImport("wintrust.dll", SetLastError = true, CharSet = CharSet.Unicode)]
+        private static extern bool CryptCATCatalogInfoFromContext(IntPtr catInfo, ref CATALOG_INFO info, int flags);
+        [DllImport("wintrust.dll")]
+        private static extern bool CryptCATAdminReleaseCatalogContext(IntPtr admin, IntPtr catInfo, int flags);
+        [DllImport("wintrust.dll")]
+        private static extern bool CryptCATAdminReleaseContext(IntPtr admin, int flags);
 
         [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
         private static extern int WinVerifyTrust(IntPtr hwnd, ref Guid action, ref WINTRUST_DATA data);

@@ -98,9 +98,12 @@ namespace PlayGame.Tests
         }
 
         [Fact]
-        public void NewerManifestIsAnnouncedOnceAndForcedAfterGraceDays()
+        public void NewerManifestIsAnnouncedOnceForcedAfterGraceDaysAndForgottenOnceInstalled()
         {
-            _server.Publish(StandIn.Temp("vacio"), 3, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ServerStandIn.exe"), 2);
+            string launcherExe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ServerStandIn.exe");
+            string source = StandIn.Temp("publicado");
+            File.WriteAllText(Path.Combine(source, "Main.exe"), "juego v3");
+            _server.Publish(source, 3, launcherExe, 2);
             _server.Serve();
             _cfg.UpdateUrl = _server.Url;
             Updater.SessionManifest = 2;
@@ -122,6 +125,31 @@ namespace PlayGame.Tests
             Assert.True(g.UpdateOverdue);
             Assert.True(Updater.ForcedUpdate);
             Assert.Equal(new[] { "Actualización obligatoria: tu versión tiene más de 2 días. Se cierran los juegos para instalarla." }, required);
+
+            // El Updater instala esa versión: deja de contar al momento; una más nueva se avisa otra vez, con su propia gracia.
+            Assert.True(Launcher.Update(_cfg, _client, false).Ok);
+            Assert.False(g.UpdateKnown);
+            Assert.False(g.UpdateOverdue);
+            _server.Publish(source, 4, launcherExe, 2);
+            g.WatchUpdate();
+            Assert.True(g.UpdateKnown);
+            Assert.False(g.UpdateOverdue);
+            Assert.Equal(2, available.Count);
+            Assert.Single(required);
+        }
+
+        [Fact]
+        public void ReportModeHitBeforeLaunchIsReported()
+        {
+            _server.Serve();
+            using (Process sleep = Process.Start(new ProcessStartInfo("sleep", "30") { UseShellExecute = false }))
+            {
+                Guard g = NewGuard();
+                g.Rules = GuardRules.Parse("{\"processes\":[\"sleep\"],\"reportUrl\":\"" + _server.Url + "report\",\"checks\":{\"names\":\"report\",\"modules\":\"off\"}}");
+                Assert.Null(g.Start());
+                sleep.Kill();
+            }
+            Assert.Contains("\"check\":\"names\"", _server.Posted());
         }
 
         [Fact]

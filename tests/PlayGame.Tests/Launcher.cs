@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Threading;
 using MuLauncher;
+using Xunit;
 
 namespace PlayGame.Tests
 {
@@ -23,6 +25,18 @@ namespace PlayGame.Tests
             GuardChecks.Expected.Clear();
             GuardChecks.Known.Clear();
             return cfg;
+        }
+
+        // Una comprobación del Updater, como la lanza el launcher, esperando a su OnDone.
+        public static UpdateResult Update(LauncherConfig cfg, string clientDir, bool repair)
+        {
+            Updater u = new Updater(cfg, clientDir, Program.DataDir);
+            UpdateResult res = null;
+            ManualResetEvent done = new ManualResetEvent(false);
+            u.OnDone = delegate(UpdateResult r) { res = r; done.Set(); };
+            u.Start(repair);
+            Assert.True(done.WaitOne(60000));
+            return res;
         }
     }
 }

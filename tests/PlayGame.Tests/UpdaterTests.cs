@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Threading;
 using MuLauncher;
 using Xunit;
 
@@ -27,13 +26,7 @@ namespace PlayGame.Tests
         private UpdateResult Run(bool repair)
         {
             _cfg.UpdateUrl = _server.Url;
-            Updater u = new Updater(_cfg, _client, Program.DataDir);
-            UpdateResult res = null;
-            ManualResetEvent done = new ManualResetEvent(false);
-            u.OnDone = delegate(UpdateResult r) { res = r; done.Set(); };
-            u.Start(repair);
-            Assert.True(done.WaitOne(60000));
-            return res;
+            return Launcher.Update(_cfg, _client, repair);
         }
 
         [Fact]
