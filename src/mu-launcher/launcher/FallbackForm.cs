@@ -20,6 +20,8 @@ namespace MuLauncher
         private bool _launching;
         private bool _canPlay;
         private bool _playAfterUpdate;
+        private bool _closeLater;
+        private UpdateResult _last;
 
         public FallbackForm(string why)
         {
@@ -62,12 +64,48 @@ namespace MuLauncher
                 });
             };
             _updater.OnDone = delegate(UpdateResult r) { UI(delegate { UpdateFinished(r); }); };
+
+            InstanceWindow.OnShow = delegate
+            {
+                if (IsDisposed || !IsHandleCreated) return IntPtr.Zero;
+                BeginInvoke(new Action(delegate
+                {
+                    if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
+                    TopMost = true;
+                    TopMost = false;
+                    Activate();
+                }));
+                return Handle;
+            };
+            Guard.OnUpdateRequired = delegate(string msg)
+            {
+                UI(delegate
+                {
+                    if (WindowState == FormWindowState.Minimized) { WindowState = FormWindowState.Normal; Activate(); }
+                    _status.Text = L.T("Actualización obligatoria");
+                    _sub.Text = msg;
+                });
+            };
+            Guard.OnUpdateAvailable = delegate(string msg) { UI(delegate { _status.Text = L.T("Hay una actualización"); _sub.Text = msg; }); };
         }
 
         protected override void OnLoad(EventArgs e)
         {
             base.OnLoad(e);
             _updater.Start(false);
+        }
+
+        protected override void OnFormClosing(FormClosingEventArgs e)
+        {
+            // Como MainForm: con el antihack armado y juegos abiertos el launcher sigue de fondo (minimizado).
+            if (Guard.Instance != null && Guard.Instance.Running && Guard.Instance.GameProcesses().Count > 0)
+            {
+                e.Cancel = true;
+                _closeLater = true;
+                WindowState = FormWindowState.Minimized;
+                return;
+            }
+            base.OnFormClosing(e);
         }
 
         private void UI(Action a)
@@ -104,6 +142,7 @@ namespace MuLauncher
                 }
                 return;
             }
+            _last = r;
             _canPlay = r.Ok || r.CanPlay;
             _status.Text = r.Text ?? "";
             _sub.Text = r.Sub ?? "";
@@ -112,14 +151,39 @@ namespace MuLauncher
             _play.Enabled = _canPlay && !_launching;
             bool play = _playAfterUpdate;
             _playAfterUpdate = false;
-            if (_canPlay && (play || Program.AutoPlay)) Play();
+            // Una actualización obligatoria que no se pudo instalar no se juega ni se reintenta sin fin.
+            if (_canPlay && (play || Program.AutoPlay) && (r.Ok || !Updater.ForcedUpdate)) Play(play);
         }
 
-        private void Play()
+        private void Play(bool checkedNow = false)
         {
             if (_launching) return;
             if (_updater.Busy) { _playAfterUpdate = true; return; }
+            if (Updater.ForcedUpdate || (Guard.Instance != null && (Guard.Instance.UpdateOverdue || Guard.Instance.UpdateKnown)))
+            {
+                _playAfterUpdate = true;
+                if (Guard.Instance != null && Guard.AnyGameRunning(Program.ClientDir, _cfg.GameExe))
+                {
+                    if (Guard.Instance.UpdateOverdue) Guard.Instance.ForceUpdate(0);
+                    else Guard.Instance.CloseForUpdate("abrir");
+                }
+                else
+                {
+                    Updater.ForcedUpdate = true;
+                    _updater.LastOkUtc = DateTime.MinValue;
+                    _updater.Start(false);
+                }
+                return;
+            }
             if (!_canPlay) return;
+            // Si la última comprobación tiene más de dos minutos, se repite y se juega al terminar
+            // (checkedNow: acaba de terminar, aunque fuera sin conexión).
+            if (!checkedNow && (DateTime.UtcNow - _updater.LastOkUtc).TotalSeconds > 120)
+            {
+                _playAfterUpdate = true;
+                _updater.Start(false);
+                return;
+            }
             _launching = true;
             _play.Enabled = false;
             Program.OpenCheckWindow();
@@ -176,7 +240,9 @@ namespace MuLauncher
             {
                 _launching = false;
                 _play.Enabled = _canPlay;
+                if (_closeLater && WindowState == FormWindowState.Minimized && !Updater.ForcedUpdate) { Close(); return; }
                 if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
+                if (_last != null) { _status.Text = _last.Text ?? ""; _sub.Text = _last.Sub ?? ""; }
                 if (Updater.PendingManifest > 0 || Updater.ForcedUpdate)
                 {
                     _updater.LastOkUtc = DateTime.MinValue;
