@@ -438,7 +438,8 @@ namespace MuLauncher
             _playAfterUpdate = false;
             if (_canPlay && (play || Program.AutoPlay))
             {
-                if (!r.Deferred || !Updater.ForcedUpdate) Play();
+                // Una actualización obligatoria que no se pudo instalar no se juega ni se reintenta sola.
+                if (!Updater.ForcedUpdate || (r.Ok && !r.Deferred)) Play(play);
             }
         }
 
@@ -475,7 +476,7 @@ namespace MuLauncher
 
         // ---------------- jugar ----------------
 
-        private void Play()
+        private void Play(bool checkedNow = false)
         {
             if (_launching) return;
             // Con una comprobación en curso, el juego se abre cuando termine.
@@ -499,8 +500,8 @@ namespace MuLauncher
             }
             if (!_canPlay) { Post("launchFailed", "text", L.T("El cliente debe actualizarse antes de jugar")); return; }
             // Si la última comprobación tiene más de dos minutos, se repite antes de
-            // abrir el juego.
-            if ((DateTime.UtcNow - _updater.LastOkUtc).TotalSeconds > 120)
+            // abrir el juego (checkedNow: acaba de terminar, aunque fuera sin conexión).
+            if (!checkedNow && (DateTime.UtcNow - _updater.LastOkUtc).TotalSeconds > 120)
             {
                 _playAfterUpdate = true;
                 _updater.Start(false);
