@@ -65,6 +65,12 @@ namespace PlayGame.Tests
             g.GameHit("gameDll", "trampa.dll");
             Assert.Equal(new[] { "Fuera: trampa.dll" }, _detected);
             Assert.Contains("\"what\":\"trampa.dll\"", _server.Posted());
+
+            // Sin "message" en las reglas vale el de serie, en el idioma del jugador.
+            try { L.Lang = "Eng"; g.Rules = GuardRules.Parse("{\"checks\":{\"gameDll\":\"kick\"}}"); }
+            finally { L.Lang = "Spn"; }
+            g.GameHit("gameDll", "otra.dll");
+            Assert.Equal("MuOnline.win Anti-hack\n\nForbidden program detected: otra.dll\nThe game has been closed.", _detected[1]);
         }
 
         [Fact]

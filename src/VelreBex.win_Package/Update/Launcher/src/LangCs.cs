@@ -102,7 +102,7 @@ namespace MuLauncher
             { "No se encuentra {0} en la carpeta del juego.", new string[]{ "{0} was not found in the game folder.", "{0} não foi encontrado na pasta do jogo." } },
             { "No se pudieron cargar las reglas del antihack.", new string[]{ "Could not load the anti-hack rules.", "Não foi possível carregar as regras do antihack." } },
             { "Se detectó un programa prohibido: {0}\nCiérralo para poder jugar.", new string[]{ "Forbidden program detected: {0}\nClose it to play.", "Programa proibido detectado: {0}\nFeche-o para poder jogar." } },
-            { "VelreBex.win Antihack\n\nSe detectó un programa prohibido: {0}\nEl juego se ha cerrado.", new string[]{ "VelreBex.win Anti-hack\n\nForbidden program detected: {0}\nThe game has been closed.", "VelreBex.win Antihack\n\nPrograma proibido detectado: {0}\nO jogo foi fechado." } },
+            { "MuOnline.win Antihack\n\nSe detectó un programa prohibido: {0}\nEl juego se ha cerrado.", new string[]{ "MuOnline.win Anti-hack\n\nForbidden program detected: {0}\nThe game has been closed.", "MuOnline.win Antihack\n\nPrograma proibido detectado: {0}\nO jogo foi fechado." } },
             { "Protección manipulada (vigilante cerrado)", new string[]{ "Protection tampered (watchdog closed)", "Proteção adulterada (vigia fechado)" } },
             { "Depurador conectado al juego", new string[]{ "Debugger attached to the game", "Depurador conectado ao jogo" } },
             { "DLL inyectada: {0}", new string[]{ "Injected DLL: {0}", "DLL injetada: {0}" } },
