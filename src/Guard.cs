@@ -64,7 +64,7 @@ namespace MuLauncher
         {
             try
             {
-                IntPtr h = GN.OpenProcess(GN.PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
+                IntPtr h = GuardNative.OpenProcess(GuardNative.PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
                 if (h == IntPtr.Zero) return null;
                 try
                 {
@@ -72,7 +72,7 @@ namespace MuLauncher
                     int size = sb.Capacity;
                     return QueryFullProcessImageName(h, 0, sb, ref size) ? sb.ToString(0, size) : null;
                 }
-                finally { GN.CloseHandle(h); }
+                finally { GuardNative.CloseHandle(h); }
             }
             catch { return null; }
         }
@@ -129,7 +129,7 @@ namespace MuLauncher
 
         public static string HardwareId()
         {
-            return GN.HardwareId2();
+            return GuardNative.HardwareId();
         }
 
         // ---------------- vigilante ----------------
@@ -198,7 +198,7 @@ namespace MuLauncher
                 foreach (GuardHit h in reports)
                     if (GuardTraits.TakeReport(h.Check)) Send("report", h.Check, h.What, false);
                 if (Running) return null;
-                try { GN.EnableDebugPrivilege(); } catch (Exception ex) { Log.Write("Antihack (privilegio): " + ex.Message); }
+                try { GuardNative.EnableDebugPrivilege(); } catch (Exception ex) { Log.Write("Antihack (privilegio): " + ex.Message); }
                 if (_cfg.GuardWatchdog) StartWatchdog();
                 GuardModule.StartKeeper(Path.GetFullPath(Path.Combine(_clientDir, _cfg.GameExe)));
                 _stop.Reset();
@@ -350,7 +350,7 @@ namespace MuLauncher
             Try("names", delegate { ScanNames(r, skip, hits); });
             foreach (int pid in games)
             {
-                IntPtr h = GN.OpenProcess(GN.PROCESS_QUERY_INFORMATION | GN.PROCESS_VM_READ, false, pid);
+                IntPtr h = GuardNative.OpenProcess(GuardNative.PROCESS_QUERY_INFORMATION | GuardNative.PROCESS_VM_READ, false, pid);
                 if (h == IntPtr.Zero) continue;
                 try
                 {
@@ -358,12 +358,12 @@ namespace MuLauncher
                     Try("debugger", delegate
                     {
                         bool dbg = false;
-                        if (GN.CheckRemoteDebuggerPresent(h, ref dbg) && dbg) hits.Add(new GuardHit { Check = "debugger", What = L.T("Depurador conectado al juego") });
+                        if (GuardNative.CheckRemoteDebuggerPresent(h, ref dbg) && dbg) hits.Add(new GuardHit { Check = "debugger", What = L.T("Depurador conectado al juego") });
                     });
                     Try("speedhack", delegate { Add(hits, "speedhack", GuardChecks.ScanSpeedhack(h, _clientDir)); });
                     Try("code", delegate { Add(hits, "code", GuardChecks.ScanCode(pid, h, _clientDir, _cfg.GameExe)); });
                 }
-                finally { GN.CloseHandle(h); }
+                finally { GuardNative.CloseHandle(h); }
             }
             Try("modules", delegate
             {
@@ -452,7 +452,7 @@ namespace MuLauncher
         {
             string win = Environment.GetFolderPath(Environment.SpecialFolder.Windows).TrimEnd('\\') + "\\";
             string client = Path.GetFullPath(_clientDir).TrimEnd('\\') + "\\";
-            foreach (GN.Mod m in GN.Modules(h))
+            foreach (GuardNative.Mod m in GuardNative.Modules(h))
             {
                 if (r.Modules.Contains(m.Name.ToLowerInvariant()))
                 {
@@ -549,7 +549,7 @@ namespace MuLauncher
                 Dictionary<string, object> d = new Dictionary<string, object>();
                 d["kind"] = kind;
                 d["hwid"] = hw;
-                d["parts"] = GN.HardwareParts();
+                d["parts"] = GuardNative.HardwareParts();
                 d["version"] = Program.Version;
                 d["md5"] = md5;
                 d["manifest"] = Updater.ManifestVersion;

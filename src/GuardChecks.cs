@@ -159,21 +159,21 @@ namespace MuLauncher
                 pids.Add(selfPid);
                 foreach (int pid in pids)
                 {
-                    IntPtr h = GN.OpenProcess(0x1000, false, pid); // PROCESS_QUERY_LIMITED_INFORMATION
+                    IntPtr h = GuardNative.OpenProcess(0x1000, false, pid); // PROCESS_QUERY_LIMITED_INFORMATION
                     if (h == IntPtr.Zero) continue;
                     keep.Add(h);
                     targets[(ulong)h.ToInt64()] = pid;
                 }
                 if (targets.Count == 0) return res;
-                List<GN.HandleEntry> all = GN.SystemHandles();
+                List<GuardNative.HandleEntry> all = GuardNative.SystemHandles();
                 var objects = new Dictionary<ulong, int>();
                 int type = -1;
-                foreach (GN.HandleEntry e in all)
+                foreach (GuardNative.HandleEntry e in all)
                     if (e.Pid == selfPid && targets.TryGetValue(e.Handle, out int tpid)) { objects[e.Object] = tpid; type = e.Type; }
                 if (objects.Count == 0 || objects.ContainsKey(0)) return res;
                 var seen = new HashSet<string>();
                 var soft = new List<GuardHit>(); // solo lectura, que también hacen algunos programas legítimos
-                foreach (GN.HandleEntry e in all)
+                foreach (GuardNative.HandleEntry e in all)
                 {
                     if (e.Type != type) continue;
                     if (!objects.TryGetValue(e.Object, out int target)) continue;
@@ -199,7 +199,7 @@ namespace MuLauncher
             }
             finally
             {
-                foreach (IntPtr h in keep) GN.CloseHandle(h);
+                foreach (IntPtr h in keep) GuardNative.CloseHandle(h);
             }
         }
 
@@ -226,31 +226,31 @@ namespace MuLauncher
         public static string ScanDrivers(GuardRules r)
         {
             if (r.Drivers.Count == 0) return null;
-            foreach (string d in GN.Drivers())
+            foreach (string d in GuardNative.Drivers())
                 if (r.Drivers.Contains(d)) return d + ".sys";
             return null;
         }
 
         public static string ScanSpeedhack(IntPtr h, string clientDir)
         {
-            List<GN.Mod> mods = GN.Modules(h);
+            List<GuardNative.Mod> mods = GuardNative.Modules(h);
             if (mods.Count == 0) return null;
-            bool x86 = GN.IsWow64(h) || !Environment.Is64BitOperatingSystem;
-            var byName = new Dictionary<string, GN.Mod>(StringComparer.OrdinalIgnoreCase);
-            foreach (GN.Mod m in mods)
+            bool x86 = GuardNative.IsWow64(h) || !Environment.Is64BitOperatingSystem;
+            var byName = new Dictionary<string, GuardNative.Mod>(StringComparer.OrdinalIgnoreCase);
+            foreach (GuardNative.Mod m in mods)
                 if (!byName.ContainsKey(m.Name)) byName[m.Name] = m;
             string winDir = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
             // Las funciones de tiempo: el fichero donde viven en disco y la cabeza que tienen en el proceso, para
             // ver si nadie ha puesto ahí un salto a otro sitio y para mirar desde dónde apunta.
             foreach (string[] f in TimeApis)
             {
-                if (!byName.TryGetValue(f[0], out GN.Mod m) || m.Path == null) continue;
+                if (!byName.TryGetValue(f[0], out GuardNative.Mod m) || m.Path == null) continue;
                 PeFile pe = PeFile.Load(m.Path);
                 if (pe == null) continue;
                 uint rva = pe.Export(f[1], out string forwarded);
                 if (rva == 0) continue;
                 byte[] disk = pe.BytesAt(rva, 16);
-                byte[] live = GN.Read(h, m.Base + rva, 16);
+                byte[] live = GuardNative.Read(h, m.Base + rva, 16);
                 if (disk == null || live == null) continue;
                 bool patched = false;
                 for (int i = 0; i < 16; i++)
@@ -261,14 +261,14 @@ namespace MuLauncher
                 return f[0] + "!" + f[1] + (to != 0 ? " salta a " + Where(to, mods) : " modificada");
             }
             // Las importaciones de las funciones de tiempo en los módulos del propio cliente.
-            foreach (GN.Mod m in mods)
+            foreach (GuardNative.Mod m in mods)
             {
                 if (m.Path == null || !m.Path.StartsWith(clientDir, StringComparison.OrdinalIgnoreCase)) continue;
                 PeFile pe = PeFile.Load(m.Path);
                 if (pe == null) continue;
                 foreach (KeyValuePair<string, uint> slot in pe.ImportSlots(TimeFuncs))
                 {
-                    byte[] b = GN.Read(h, m.Base + slot.Value, pe.Is64 ? 8 : 4);
+                    byte[] b = GuardNative.Read(h, m.Base + slot.Value, pe.Is64 ? 8 : 4);
                     if (b == null) continue;
                     ulong to = pe.Is64 ? BitConverter.ToUInt64(b, 0) : BitConverter.ToUInt32(b, 0);
                     if (to == 0 || Allowed(to, mods, winDir, clientDir)) continue;
@@ -288,7 +288,7 @@ namespace MuLauncher
                 if (b[0] == 0xFF && b[1] == 0x25)                                                              // jmp [dir]
                 {
                     ulong ptr = x86 ? BitConverter.ToUInt32(b, 2) : (ulong)((long)at + 6 + BitConverter.ToInt32(b, 2));
-                    byte[] pb = GN.Read(h, ptr, x86 ? 4 : 8);
+                    byte[] pb = GuardNative.Read(h, ptr, x86 ? 4 : 8);
                     if (pb != null) return x86 ? BitConverter.ToUInt32(pb, 0) : BitConverter.ToUInt64(pb, 0);
                 }
                 if (!x86 && b[0] == 0x48 && b[1] == 0xB8 && b[10] == 0xFF && b[11] == 0xE0)
@@ -299,9 +299,9 @@ namespace MuLauncher
         }
 
         /// <summary>Dentro del sistema o del propio cliente.</summary>
-        private static bool Allowed(ulong addr, List<GN.Mod> mods, string winDir, string clientDir)
+        private static bool Allowed(ulong addr, List<GuardNative.Mod> mods, string winDir, string clientDir)
         {
-            foreach (GN.Mod m in mods)
+            foreach (GuardNative.Mod m in mods)
             {
                 if (addr < m.Base || addr >= m.Base + m.Size || m.Path == null) continue;
                 string wd = winDir.TrimEnd('\\') + "\\";
@@ -391,7 +391,7 @@ namespace MuLauncher
             }
             catch { }
             // Drivers, by name.
-            foreach (string d in GN.Drivers())
+            foreach (string d in GuardNative.Drivers())
                 if (Array.IndexOf(VmDrivers, d) >= 0) found.Add("driver " + d + ".sys");
             // Sandboxes load their hook library into every process they start, including this one.
             foreach (string dll in SandboxDlls)
@@ -515,9 +515,9 @@ namespace MuLauncher
             public HashSet<string> Waiting = new HashSet<string>();
         }
 
-        private static string Where(ulong addr, List<GN.Mod> mods)
+        private static string Where(ulong addr, List<GuardNative.Mod> mods)
         {
-            foreach (GN.Mod m in mods)
+            foreach (GuardNative.Mod m in mods)
                 if (addr >= m.Base && addr < m.Base + m.Size) return m.Name;
             return "memoria inyectada (0x" + addr.ToString("X") + ")";
         }
@@ -548,14 +548,14 @@ namespace MuLauncher
         /// declarado se anota al verse y solo se dice si sigue ahí la pasada siguiente.</summary>
         public static string ScanCode(int pid, IntPtr h, string clientDir, string gameExe)
         {
-            string key = pid + "|" + GN.CreationTime(h);
+            string key = pid + "|" + GuardNative.CreationTime(h);
             CodeBaseline b;
             if (!Baselines.TryGetValue(key, out b)) { b = new CodeBaseline(); Baselines[key] = b; }
-            foreach (GN.Mod m in GN.Modules(h))
+            foreach (GuardNative.Mod m in GuardNative.Modules(h))
             {
                 if (m.Path == null || !m.Path.StartsWith(clientDir, StringComparison.OrdinalIgnoreCase)) continue;
                 if (!m.Name.Equals(gameExe, StringComparison.OrdinalIgnoreCase) && !m.Name.Equals("main.dll", StringComparison.OrdinalIgnoreCase)) continue;
-                byte[] head = GN.Read(h, m.Base, 4096);
+                byte[] head = GuardNative.Read(h, m.Base, 4096);
                 if (head == null) continue;
                 int pe = BitConverter.ToInt32(head, 60);
                 if (pe <= 0 || pe + 256 > head.Length) continue;
@@ -572,7 +572,7 @@ namespace MuLauncher
                     for (int c = 0; c < chunks; c++)
                     {
                         int want = (int)Math.Min(65536, sz - (uint)(c * 65536));
-                        byte[] d = GN.Read(h, m.Base + rva + (ulong)c * 65536, want);
+                        byte[] d = GuardNative.Read(h, m.Base + rva + (ulong)c * 65536, want);
                         now[c] = d == null ? 0 : Fnv(d);
                     }
                     string sec = m.Name + "#" + i;

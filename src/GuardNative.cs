@@ -10,7 +10,7 @@ using Microsoft.Win32.SafeHandles;
 namespace MuLauncher
 {
     /// <summary>Win32 memory / kernel helpers.</summary>
-    internal static class GN
+    internal static class GuardNative
     {
         public const int PROCESS_QUERY_INFORMATION         = 0x0400;
         public const int PROCESS_VM_READ                   = 0x0010;
@@ -284,7 +284,7 @@ namespace MuLauncher
         }
 
         /// <summary>Per-machine id from firmware tables + system volume serial.</summary>
-        public static string HardwareId2()
+        public static string HardwareId()
         {
             var parts = new StringBuilder();
             try
