@@ -178,7 +178,7 @@ namespace MuLauncher
             if (!_canPlay) return;
             // Si la última comprobación tiene más de dos minutos, se repite y se juega al terminar
             // (checkedNow: acaba de terminar, aunque fuera sin conexión).
-            if (!checkedNow && (DateTime.UtcNow - _updater.LastOkUtc).TotalSeconds > 120)
+            if (!checkedNow && (DateTime.UtcNow - _updater.LastOkUtc).TotalSeconds > Program.RecheckSeconds)
             {
                 _playAfterUpdate = true;
                 _updater.Start(false);

@@ -159,7 +159,7 @@ namespace MuLauncher
                 pids.Add(selfPid);
                 foreach (int pid in pids)
                 {
-                    IntPtr h = GuardNative.OpenProcess(0x1000, false, pid); // PROCESS_QUERY_LIMITED_INFORMATION
+                    IntPtr h = GuardNative.OpenProcess(GuardNative.PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
                     if (h == IntPtr.Zero) continue;
                     keep.Add(h);
                     targets[(ulong)h.ToInt64()] = pid;
@@ -178,8 +178,8 @@ namespace MuLauncher
                     if (e.Type != type) continue;
                     if (!objects.TryGetValue(e.Object, out int target)) continue;
                     if (e.Pid <= 4 || e.Pid == selfPid || e.Pid == watchdogPid || games.Contains(e.Pid)) continue;
-                    bool write = (e.Access & 0x20) != 0; // PROCESS_VM_WRITE
-                    bool read = (e.Access & 0x10) != 0;  // PROCESS_VM_READ
+                    bool write = (e.Access & GuardNative.PROCESS_VM_WRITE) != 0;
+                    bool read = (e.Access & GuardNative.PROCESS_VM_READ) != 0;
                     if (!write && !read) continue;
                     string key = e.Pid + "|" + target + "|" + write;
                     if (!seen.Add(key)) continue;

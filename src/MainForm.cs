@@ -331,7 +331,7 @@ namespace MuLauncher
                 case "drag":
                     // Mover la ventana sin bordes
                     Native.ReleaseCapture();
-                    Native.SendMessage(Handle, 0xA1, (IntPtr)2, IntPtr.Zero);
+                    Native.SendMessage(Handle, Native.WM_NCLBUTTONDOWN, (IntPtr)Native.HTCAPTION, IntPtr.Zero);
                     break;
                 case "minimize": WindowState = FormWindowState.Minimized; break;
                 case "close": Close(); break;
@@ -388,7 +388,7 @@ namespace MuLauncher
         {
             Dictionary<string, object> d = new Dictionary<string, object>();
             d["type"] = "init";
-            d["version"] = "1.8.5";
+            d["version"] = Program.Version;
             d["serverName"] = _cfg.ServerName;
             d["serverSuffix"] = _cfg.ServerSuffix;
             d["season"] = _cfg.Season;
@@ -501,7 +501,7 @@ namespace MuLauncher
             if (!_canPlay) { Post("launchFailed", "text", L.T("El cliente debe actualizarse antes de jugar")); return; }
             // Si la última comprobación tiene más de dos minutos, se repite antes de
             // abrir el juego (checkedNow: acaba de terminar, aunque fuera sin conexión).
-            if (!checkedNow && (DateTime.UtcNow - _updater.LastOkUtc).TotalSeconds > 120)
+            if (!checkedNow && (DateTime.UtcNow - _updater.LastOkUtc).TotalSeconds > Program.RecheckSeconds)
             {
                 _playAfterUpdate = true;
                 _updater.Start(false);

@@ -162,7 +162,7 @@ namespace MuLauncher
 
             if (args.Length > 0 && args[0] == "--watchdog") return Guard.RunWatchdog(args, Config, ClientDir);
 
-            Log.Write("==== Launcher 1.8.5 en " + ClientDir + " ====");
+            Log.Write("==== Launcher " + Version + " en " + ClientDir + " ====");
             // si el ejecutable se arranca con un nombre antiguo, se renombra al actual (MigrateExeName)
             if (MigrateExeName(args)) return 0;
             CleanupOldFiles();
@@ -382,8 +382,8 @@ namespace MuLauncher
                         string t = ShortcutTarget(f);
                         if (t != null && t.Equals(exe, StringComparison.OrdinalIgnoreCase)) lnks.Add(f);
                     }
-                foreach (string l in lnks) Native.SHChangeNotifyPath(0x2000, 0x3005, l, null);
-                Native.SHChangeNotify(0x08000000, 0, IntPtr.Zero, IntPtr.Zero);
+                foreach (string l in lnks) Native.SHChangeNotifyPath(Native.SHCNE_UPDATEITEM, Native.SHCNF_PATHW | Native.SHCNF_FLUSHNOWAIT, l, null);
+                Native.SHChangeNotify(Native.SHCNE_ASSOCCHANGED, 0, IntPtr.Zero, IntPtr.Zero);
                 Log.Write("Iconos del Explorador refrescados (version " + Version + ", indice " + idx + ", accesos directos " + lnks.Count + ")");
             }
             catch (Exception ex) { Log.Write("Iconos del Explorador: " + ex.Message); }
@@ -468,7 +468,7 @@ namespace MuLauncher
                 return;
             }
             IntPtr h = Native.FindWindow(null, Config.Title);
-            if (h != IntPtr.Zero) { if (Native.IsIconic(h)) Native.ShowWindow(h, 9); Native.SetForegroundWindow(h); }
+            if (h != IntPtr.Zero) { if (Native.IsIconic(h)) Native.ShowWindow(h, Native.SW_RESTORE); Native.SetForegroundWindow(h); }
         }
 
         private static void CleanupOldFiles()

@@ -213,8 +213,8 @@ namespace MuLauncher
                 var lmd5 = Json.Str(lnch, "md5", "");
                 var lfile = Json.Str(lnch, "file", "launcher/Launcher.exe");
                 var exePath = Application.ExecutablePath;
-                // Solo se sustituye por un launcher de la 1.8.5 o superior y con otro MD5.
-                bool reemplaza = lmd5.Length == 32 && CompareVersions(Json.Str(lnch, "version", "0"), "1.8.5") >= 0 && !lmd5.Equals(Hash.Md5File(exePath), StringComparison.OrdinalIgnoreCase);
+                // Solo se sustituye por un launcher de esta version o superior y con otro MD5.
+                bool reemplaza = lmd5.Length == 32 && CompareVersions(Json.Str(lnch, "version", "0"), Program.Version) >= 0 && !lmd5.Equals(Hash.Md5File(exePath), StringComparison.OrdinalIgnoreCase);
                 // Nunca se sustituye el ejecutable con partidas abiertas: se actualiza
                 // al próximo arranque, cuando no hay nada abierto.
                 if (reemplaza && Guard.AnyGameRunning(_clientDir, _cfg.GameExe))
@@ -589,7 +589,7 @@ namespace MuLauncher
         private static HttpWebRequest Request(string url)
         {
             var req = (HttpWebRequest)WebRequest.Create(url);
-            req.UserAgent = "MuOnlineLauncher/1.8.5";
+            req.UserAgent = "MuOnlineLauncher/" + Program.Version;
             req.Timeout = 15000;
             req.ReadWriteTimeout = 30000;
             req.Proxy = null;
