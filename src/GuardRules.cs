@@ -192,11 +192,11 @@ namespace MuLauncher
                 r.MacroPerSecond = Math.Max(1, (int)Json.Long(mc, "perSecond", 12));
                 r.MacroSeconds = Math.Max(1, (int)Json.Long(mc, "seconds", 10));
             }
-            object[] hp = Json.Arr(o, "integrity");
-            if (hp.Length > 0)
+            object[] integrity = Json.Arr(o, "integrity");
+            if (integrity.Length > 0)
             {
                 r.Integrity.Clear();
-                foreach (object e in hp)
+                foreach (object e in integrity)
                 {
                     string v = Convert.ToString(e).Trim();
                     if (v.Length > 0) r.Integrity.Add(v);

@@ -459,8 +459,7 @@ namespace MuLauncher
                     catch (Exception ex) { Log.Write("Noticias: " + ex.Message); }
                 }
                 if (items == null || items.Length == 0) items = _cfg.DefaultNews.ToArray();
-                object[] final = items;
-                UI(delegate { Post("news", "items", final); });
+                UI(delegate { Post("news", "items", items); });
             });
         }
 

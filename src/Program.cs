@@ -400,7 +400,7 @@ namespace MuLauncher
             try
             {
                 object sc = ShortcutFor(lnk);
-                return T_Get(sc, "TargetPath") as string;
+                return GetProperty(sc, "TargetPath") as string;
             }
             catch { return null; }
         }
@@ -441,7 +441,7 @@ namespace MuLauncher
             catch (Exception ex) { Log.Write("Acceso directo del juego: " + ex.Message); return null; }
         }
 
-        private static object T_Get(object o, string n)
+        private static object GetProperty(object o, string n)
         {
             return o.GetType().InvokeMember(n, BindingFlags.GetProperty, null, o, null);
         }

@@ -297,7 +297,7 @@ namespace MuLauncher
 
             // Qué archivos realmente necesitan descargarse
             var cache = repair ? new Dictionary<string, CacheItem>(StringComparer.OrdinalIgnoreCase) : LoadCache();
-            var them = new List<UpdateEntry>();
+            var toDownload = new List<UpdateEntry>();
             // Dónde está ya en esta máquina cada contenido que el parche quiere:
             // los archivos repetidos se copian del disco en vez de bajarse otra vez.
             var have = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -315,9 +315,9 @@ namespace MuLauncher
                 // Comprobación rápida por tamaño + fecha (con caché); MD5 si hay dudas
                 string full = Paths.Combine(_clientDir, e.Path);
                 var fi = new FileInfo(full);
-                if (!fi.Exists) { them.Add(e); continue; }
+                if (!fi.Exists) { toDownload.Add(e); continue; }
                 if (e.Mode == 1) continue;              // unpack
-                if (fi.Length != e.Size) { them.Add(e); continue; }
+                if (fi.Length != e.Size) { toDownload.Add(e); continue; }
 
                 string fileMd5 = null;
                 long fileTicks = fi.LastWriteTimeUtc.Ticks;
@@ -335,30 +335,30 @@ namespace MuLauncher
                     cache[e.Path] = new CacheItem { Size = fi.Length, Ticks = fileTicks, Md5 = fileMd5 };
                 }
 
-                if (!fileMd5.Equals(e.Md5, StringComparison.OrdinalIgnoreCase)) them.Add(e);
+                if (!fileMd5.Equals(e.Md5, StringComparison.OrdinalIgnoreCase)) toDownload.Add(e);
                 else if (!have.ContainsKey(e.Md5)) have[e.Md5] = full;
             }
             SaveCache(cache);
 
             int downloaded = 0;
-            if (them.Count > 0)
+            if (toDownload.Count > 0)
             {
                 // Bytes que hay que bajar de verdad (lo repetido en disco se copia):
                 // el % y la velocidad se miden sobre eso.
                 long totalBytes = 0;
                 {
                     var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                    foreach (var e in them)
+                    foreach (var e in toDownload)
                         if (!have.ContainsKey(e.Md5) && seen.Add(e.Md5))
                             totalBytes += e.ZSize > 0 ? e.ZSize : e.Size;
                 }
                 long doneBytes = 0;
                 int localCopies = 0;
-                Status(L.T("Descargando actualizaciones..."), string.Format(L.T("{0} archivo(s)"), them.Count), false);
+                Status(L.T("Descargando actualizaciones..."), string.Format(L.T("{0} archivo(s)"), toDownload.Count), false);
                 var meter = new SpeedMeter();  // velocidad media sobre ~2 s (sin picos)
-                for (int i = 0; i < them.Count; i++)
+                for (int i = 0; i < toDownload.Count; i++)
                 {
-                    var e = them[i];
+                    var e = toDownload[i];
                     string full = Paths.Combine(_clientDir, e.Path);
                     string src;
                     if (have.TryGetValue(e.Md5, out src) && CopyLocal(src, e))
@@ -366,11 +366,11 @@ namespace MuLauncher
                         // Copia local: no cuenta como bytes descargados.
                         localCopies++;
                         Progress(Math.Min(100, doneBytes * 100.0 / Math.Max(1L, totalBytes)),
-                            string.Format(L.T("Copiando {0}  ({1}/{2})"), e.Path, i + 1, them.Count), meter.Text());
+                            string.Format(L.T("Copiando {0}  ({1}/{2})"), e.Path, i + 1, toDownload.Count), meter.Text());
                     }
                     else
                     {
-                        string label = string.Format(L.T("Descargando {0}  ({1}/{2})"), e.Path, i + 1, them.Count);
+                        string label = string.Format(L.T("Descargando {0}  ({1}/{2})"), e.Path, i + 1, toDownload.Count);
                         long baseBytes = doneBytes;
                         long size = e.ZSize > 0 ? e.ZSize : e.Size;
                         DownloadEntry(e, baseUrl, delegate(long cur)
@@ -394,7 +394,7 @@ namespace MuLauncher
                 SaveCache(cache);
             }
 
-            // ---- 3. Borrados ----
+            // ---- Borrados ----
             foreach (var o in Json.Arr(manifest, "delete"))
             {
                 string rel = Convert.ToString(o);
