@@ -4,7 +4,7 @@ namespace MuLauncher
 {
     /// <summary>
     /// Fallo al sustituir un fichero porque algún proceso lo tenía abierto (ERROR_SHARING_VIOLATION /
-    /// ERROR_LOCK_VIOLATION). Lo lanza Actualizador.InstalarFichero.
+    /// ERROR_LOCK_VIOLATION). Lo lanza Updater.Replace.
     /// </summary>
     internal class FileInUseException : IOException
     {

@@ -12,7 +12,7 @@ namespace MuLauncher
         /// <summary>Todo lo que el cliente tiene que traer.</summary>
         public static Dictionary<string, string> Expected = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
-        /// <summary>Los ficheros del cliente que este usuario sí tenía y nosotros no instalamos. Son sus datos, no son trampa.</summary>
+        /// <summary>Todos los ficheros que publica el manifest, también los que no se comparan por MD5: lo que no está aquí es ajeno.</summary>
         public static HashSet<string> Known = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         // Lo que el motor de firmas encuentra en cada ejecutable se guarda aquí apuntado por su ruta, fecha y
