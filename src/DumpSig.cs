@@ -2,15 +2,15 @@ using System;
 using System.Collections.Generic;
 
 namespace MuLauncher {
-    // Dump-signatures: JSON pro Spiel-Version, auf den Spielspeicher gematcht. Schema:
-    //   [{"name":"hackname","ep":"0x10D6BC0","bytes":"8B 07 85 C0 74 ?? ?? ??"}]   oder "addr":"0xACCD24B894"
+    // Firmas de volcado: JSON por version del juego, comparadas con la memoria del juego. Esquema:
+    //   [{"name":"hackname","ep":"0x10D6BC0","bytes":"8B 07 85 C0 74 ?? ?? ??"}]   o "addr":"0xACCD24B894"
     internal class DumpSig {
         public string Name;
-        public bool Ep;            // true: Runtime-EP = Module-Base + EpOffset, sonst absolute Adresse
+        public bool Ep;            // true: EP en ejecucion = base del modulo + EpOffset; si no, direccion absoluta
         public ulong Addr;
         public long EpOffset;
-        public byte[] Bytes;       // Muster (0 an Wildcard-Stellen, Maske separat)
-        public bool[] Mask;        // true = echtes Byte, false = Wildcard
+        public byte[] Bytes;       // patron (0 en los comodines, la mascara aparte)
+        public bool[] Mask;        // true = byte real, false = comodin
 
         public static DumpSig Parse(Dictionary<string, object> d) {
             if (d == null) return null;
@@ -24,7 +24,7 @@ namespace MuLauncher {
                 if (t == "??" || t == "?") { ds.Bytes[i] = 0; ds.Mask[i] = false; continue; }
                 ds.Bytes[i] = Convert.ToByte(t, 16); ds.Mask[i] = true; real++;
             }
-            if (real < 8) return null;           // zu kurz -> falsch-positive
+            if (real < 8) return null;           // demasiado corta -> falsos positivos
             string ep = Json.Str(d, "ep", null), ad = Json.Str(d, "addr", null);
             if (ep != null) { ds.Ep = true; ds.EpOffset = ParseNum(ep); }
             else if (ad != null) { ds.Addr = (ulong)ParseNum(ad); }
@@ -36,7 +36,7 @@ namespace MuLauncher {
             long r = v.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? Convert.ToInt64(v.Substring(2), 16) : long.Parse(v);
             return neg ? -r : r;
         }
-        /// <summary>Trifft das Muster auf den Speicher in mem zu?</summary>
+        /// <summary>¿Coincide el patron con la memoria de mem?</summary>
         public bool Match(byte[] mem) {
             if (mem == null || mem.Length < Bytes.Length) return false;
             for (int i = 0; i < Bytes.Length; i++) if (Mask[i] && mem[i] != Bytes[i]) return false;
