@@ -463,8 +463,7 @@ namespace MuLauncher
             catch { }
             try
             {
-                string disk = SystemDiskSerial();
-                AddPart(parts, "disk", disk);
+                AddPart(parts, "disk", SystemDiskSerial());
             }
             catch { }
             try

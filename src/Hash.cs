@@ -11,10 +11,7 @@ namespace MuLauncher
         {
             using (MD5 md5 = MD5.Create())
             using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1024 * 1024))
-            {
-                byte[] h = md5.ComputeHash(fs);
-                return Hex(h);
-            }
+                return Hex(md5.ComputeHash(fs));
         }
         public static string Md5Bytes(byte[] data)
         {

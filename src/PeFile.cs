@@ -153,7 +153,7 @@ namespace MuLauncher
             }
             int ptr = Is64 ? 8 : 4;
             uint first = rva >= (uint)ptr ? rva - (uint)ptr + 1 : 0;
-            for (uint o = first; (long)o < (long)rva + len; o++)
+            for (uint o = first; o < rva + len; o++)
                 if (_relocs.Contains(o)) return true;
             return false;
         }
