@@ -39,10 +39,10 @@ namespace MuLauncher
 
         public static bool Init()
         {
-            if (_big != IntPtr.Zero) return true;
+            if (_big != IntPtr.Zero && _small != IntPtr.Zero) return true;
             byte[] ico = Res.Bytes("juego.ico");
             if (ico == null) return false;
-            _big = FromIco(ico, GetSystemMetrics(SM_CXICON));
+            if (_big == IntPtr.Zero) _big = FromIco(ico, GetSystemMetrics(SM_CXICON));
             _small = FromIco(ico, GetSystemMetrics(SM_CXSMICON));
             return _big != IntPtr.Zero && _small != IntPtr.Zero;
         }

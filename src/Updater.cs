@@ -556,7 +556,7 @@ namespace MuLauncher
                 var data = DownloadBytes(url + bust);
                 string sig = null;
                 try { sig = Encoding.ASCII.GetString(DownloadBytes(url + ".sig2" + bust)); }
-                catch (WebException wex) { if (wex.Status != WebExceptionStatus.ProtocolError) throw; }
+                catch (WebException wex) { if (wex.Status != WebExceptionStatus.ProtocolError) throw; wex.Response.Dispose(); }
                 if (sig == null) { why = "falta la firma"; continue; }
                 if (MomGuardCore.PatchSign.VerifyTyped(kind, data, sig, pub)) return data;
                 why = "firma incorrecta";
