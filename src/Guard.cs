@@ -215,9 +215,12 @@ namespace MuLauncher
         {
             Running = false;
             _stop.Set();
-            if (_hook != null) { _hook.Stop(); _hook = null; }
-            try { if (_watchdog != null && !_watchdog.HasExited) _watchdog.Kill(); } catch { }
-            _watchdog = null;
+            lock (_sync)   // la patrulla mira el gancho y el vigilante con el mismo cerrojo
+            {
+                if (_hook != null) { _hook.Stop(); _hook = null; }
+                try { if (_watchdog != null && !_watchdog.HasExited) _watchdog.Kill(); } catch { }
+                _watchdog = null;
+            }
             ClientShield.Release();
         }
 
@@ -270,8 +273,11 @@ namespace MuLauncher
             if (gone > 0 && now.Count > 0 && UpdateKnown) CloseForUpdate("cerrar");
             if (now.Count == 0) ClientShield.AllGamesClosed();
             if (had && now.Count == 0 && OnAllGamesClosed != null) OnAllGamesClosed();
-            if (now.Count > 0 && _hook == null && Rules.On("macro")) _hook = MacroHook.Start(Rules.MacroPerSecond, Rules.MacroSeconds);
-            else if (now.Count == 0 && _hook != null) { _hook.Stop(); _hook = null; }
+            lock (_sync)
+            {
+                if (Running && now.Count > 0 && _hook == null && Rules.On("macro")) _hook = MacroHook.Start(Rules.MacroPerSecond, Rules.MacroSeconds);
+                else if (now.Count == 0 && _hook != null) { _hook.Stop(); _hook = null; }
+            }
 
             if (DateTime.UtcNow >= _nextRefresh)
             {
@@ -286,7 +292,9 @@ namespace MuLauncher
             }
             if (now.Count == 0) return;
 
-            if (_watchdog != null && _watchdog.HasExited)
+            bool dogGone;
+            lock (_sync) dogGone = Running && _watchdog != null && _watchdog.HasExited;
+            if (dogGone)
             {
                 _watchdog = null;
                 string text = L.T("Protección manipulada (vigilante cerrado)");

@@ -153,6 +153,7 @@ namespace MuLauncher
             var res = new List<GuardHit>();
             var targets = new Dictionary<ulong, int>(); // handle propio al proceso -> pid al que apunta
             var keep = new List<IntPtr>();
+            NameCache.Clear(); // un pid que se libera puede ser otro proceso en la pasada siguiente
             try
             {
                 var pids = new List<int>(games);
@@ -211,7 +212,7 @@ namespace MuLauncher
             return path == null ? MinimalProcesses.Contains(low) : GuardTrust.IsSigned(path);
         }
 
-        /// <summary>Nombre del proceso, guardado por pid.</summary>
+        /// <summary>Nombre del proceso, guardado por pid durante una pasada.</summary>
         private static string NameOf(int pid)
         {
             string n;

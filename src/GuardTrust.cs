@@ -13,6 +13,7 @@ namespace MuLauncher
         private static readonly Dictionary<string, bool> Signed = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
         private static readonly Dictionary<string, string> Md5s = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private static readonly Dictionary<string, string> Signers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        private static readonly Dictionary<string, string> Catalogs = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);   // archivo sin firma propia -> su catálogo
 
         private static string Key(string path)
         {
@@ -64,7 +65,9 @@ namespace MuLauncher
                 string key = Key(path);
                 string who;
                 lock (Sync) if (Signers.TryGetValue(key, out who)) return who;
-                X509Certificate2 cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
+                string cat;
+                lock (Sync) Catalogs.TryGetValue(key, out cat);
+                X509Certificate2 cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(cat ?? path));
                 who = cert.GetNameInfo(X509NameType.SimpleName, false);
                 lock (Sync) { if (Signers.Count > 5000) Signers.Clear(); Signers[key] = who; }
                 return who;
@@ -157,7 +160,9 @@ namespace MuLauncher
                 {
                     Marshal.Copy(hash, 0, ci.pbCalculatedFileHash, hash.Length);
                     Marshal.StructureToPtr(ci, pCat, false);
-                    return Trust(2, pCat);   // WTD_CHOICE_CATALOG
+                    if (!Trust(2, pCat)) return false;   // WTD_CHOICE_CATALOG
+                    lock (Sync) Catalogs[Key(path)] = cat.wszCatalogFile;   // quien firma es quien firma el catálogo
+                    return true;
                 }
                 finally
                 {

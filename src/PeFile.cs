@@ -71,7 +71,7 @@ namespace MuLauncher
                 if (rva >= sec[0] && rva < sec[0] + size)
                 {
                     long off = (long)sec[2] + (rva - sec[0]);
-                    return off < Data.Length ? (int)off : -1;
+                    return rva - sec[0] < sec[3] && off < Data.Length ? (int)off : -1;
                 }
             }
             // Las cabeceras no están en ninguna sección.

@@ -138,6 +138,7 @@ namespace MomGuardCore
                 }
                 catch (Exception e)
                 {
+                    _selfTest = null; _keyId = null; _sign = null; _answer = null; _verify = null; _status = null;
                     FreeLibrary(lib);
                     return Fail("MomCore no es valido: " + e.Message);
                 }

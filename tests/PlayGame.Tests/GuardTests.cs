@@ -196,5 +196,16 @@ namespace PlayGame.Tests
             Assert.Single(_detected);
             Assert.Contains("inyectada.dll", _detected[0]);
         }
+
+        [Fact]
+        public void SpeedhackCompareTakesNoDiskBytesPastASectionsFileData()
+        {
+            string dll = Path.Combine(StandIn.Temp("pe"), "MomCore64.dll");
+            File.WriteAllBytes(dll, Res.Bytes("MomCore64.dll"));
+            PeFile pe = PeFile.Load(dll);
+            uint[] bss = pe.Sections.Find(s => s[3] == 0 && s[1] > 0);   // solo existe en memoria
+            Assert.Null(pe.BytesAt(bss[0], 16));
+            Assert.NotNull(pe.BytesAt(pe.Sections[0][0], 16));
+        }
     }
 }
